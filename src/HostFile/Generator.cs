@@ -48,7 +48,7 @@ namespace AdBlockHostUpdater.HostFile
                         Console.Write(new String(' ', Console.WindowWidth));
                         Console.Write(new String(' ', Console.WindowWidth));
                         Console.CursorTop = sourceRow;
-                        Console.WriteLine(String.Format("Source [{0}/{1}]: {2}", sIdx + 1, sources.List.Count, source.Name));
+                        Console.WriteLine(String.Format("Source [{0}/{1}]: {2}", ++sIdx, sources.List.Count, source.Name));
 
                         string HostFile = await GetFile(source.Url);
                         if (string.IsNullOrEmpty(HostFile))
@@ -124,8 +124,6 @@ namespace AdBlockHostUpdater.HostFile
 
                         Console.WriteLine(String.Empty);
                         Console.WriteLine(String.Empty);
-
-                        ++sIdx;
                     }
                 }
 
@@ -155,7 +153,7 @@ namespace AdBlockHostUpdater.HostFile
                     sw.WriteLine(String.Format("127.0.0.1 {0}", host));
                 }
 
-                Console.WriteLine("Total hosts: {0}", sorted.Count.ToString("###,###,###,###", CultureInfo.InvariantCulture));
+                Console.WriteLine("Total hosts: {0}", sorted.Count.ToString("###,###,###,##0", CultureInfo.InvariantCulture));
             }
 
             return true;

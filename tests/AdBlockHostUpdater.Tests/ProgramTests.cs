@@ -79,6 +79,7 @@ namespace AdBlockHostUpdater.Tests
             Assert.Equal(0, exitCode);
             Assert.Contains("Source [2/6]: mvps.org", output);
             Assert.Contains("Failed", output);
+            Assert.Contains("Source [3/6]: someonewhocares.org", output);
             Assert.Contains("Total hosts: 5", output);
             Assert.Contains("Hosts file updated", output);
             Assert.DoesNotContain("Press RETURN", output);
