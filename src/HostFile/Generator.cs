@@ -16,6 +16,7 @@ namespace AdBlockHostUpdater.HostFile
         public async static Task<bool> Generate(Sources sources, string outFile)
         {
             Console.CursorVisible = false;
+            int failed = 0;
 
             using (StreamWriter sw = new StreamWriter(outFile))
             {
@@ -54,6 +55,7 @@ namespace AdBlockHostUpdater.HostFile
                         if (string.IsNullOrEmpty(HostFile))
                         {
                             Console.WriteLine("Failed");
+                            ++failed;
                             continue;
                         }
 
@@ -156,7 +158,7 @@ namespace AdBlockHostUpdater.HostFile
                 Console.WriteLine("Total hosts: {0}", sorted.Count.ToString("###,###,###,##0", CultureInfo.InvariantCulture));
             }
 
-            return true;
+            return sources == null || failed < sources.List.Count;
         }
 
         private async static Task<string> GetFile(string url)
@@ -238,6 +240,7 @@ namespace AdBlockHostUpdater.HostFile
             }
             catch (Exception)
             {
+                res.Clear();
             }
 
             Console.WriteLine(String.Empty);

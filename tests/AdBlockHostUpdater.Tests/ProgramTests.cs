@@ -2,6 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace AdBlockHostUpdater.Tests
@@ -105,21 +110,58 @@ namespace AdBlockHostUpdater.Tests
         }
 
         [Fact]
+        public void FailsWhenNoSourceDownloadsWhole()
+        {
+            // every source is cut off by a reset after the first line of its list
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    Socket client = listener.AcceptSocket();
+                    StreamReader reader = new StreamReader(new NetworkStream(client));
+                    while (!String.IsNullOrEmpty(reader.ReadLine()))
+                    {
+                    }
+
+                    client.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 1000\r\n\r\n127.0.0.1 partial.example.com\n"));
+                    Thread.Sleep(500);
+                    client.LingerState = new LingerOption(true, 0);
+                    client.Close();
+                }
+            });
+
+            string output;
+            string hostsFile = Path.Combine(dir, "hosts");
+            int exitCode = Run(String.Format("http://127.0.0.1:{0}", ((IPEndPoint)listener.LocalEndpoint).Port), out output, "--output", hostsFile, "--noninteractive");
+            listener.Stop();
+
+            Assert.Equal(255, exitCode);
+            Assert.Contains("Source [5/5]: pgl.yoyo.org", output);
+            Assert.DoesNotContain("Hosts file updated", output);
+            Assert.False(File.Exists(hostsFile));
+        }
+
+        [Fact]
         public void WaitsForReturnWhenInteractive()
         {
             using (ListServer server = new ListServer())
-            using (Process process = Start(server.Proxy, "--output", Path.Combine(dir, "hosts")))
             {
-                string line;
-                while ((line = process.StandardOutput.ReadLine()) != "Press RETURN to exit")
+                server.Write("http://adaway.org/hosts.txt", "127.0.0.1 ad.example.com\n");
+                using (Process process = Start(server.Proxy, "--output", Path.Combine(dir, "hosts")))
                 {
-                    Assert.NotNull(line);
-                }
+                    string line;
+                    while ((line = process.StandardOutput.ReadLine()) != "Press RETURN to exit")
+                    {
+                        Assert.NotNull(line);
+                    }
 
-                Assert.False(process.WaitForExit(500));
-                process.StandardInput.WriteLine();
-                process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
+                    Assert.False(process.WaitForExit(500));
+                    process.StandardInput.WriteLine();
+                    process.WaitForExit();
+                    Assert.Equal(0, process.ExitCode);
+                }
             }
         }
 
