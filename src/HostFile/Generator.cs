@@ -142,7 +142,7 @@ namespace AdBlockHostUpdater.HostFile
                 sw.WriteLine("127.0.0.1 local");
                 sw.WriteLine("255.255.255.255 broadcasthost");
                 sw.WriteLine("::1 localhost");
-                sw.WriteLine("fe80::1 % lo0 localhost");
+                sw.WriteLine("fe80::1%lo0 localhost");
                 sw.WriteLine(String.Empty);
                 sw.WriteLine(String.Empty);
 

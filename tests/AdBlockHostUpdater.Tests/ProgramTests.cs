@@ -22,7 +22,7 @@ namespace AdBlockHostUpdater.Tests
             "127.0.0.1 local",
             "255.255.255.255 broadcasthost",
             "::1 localhost",
-            "fe80::1 % lo0 localhost",
+            "fe80::1%lo0 localhost",
             "",
             ""
         };
