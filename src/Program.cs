@@ -205,6 +205,7 @@ namespace AdBlockHostUpdater
                 {
                     Console.WriteLine("Failed to copy hosts file");
                     Console.WriteLine("{0}", ex.Message);
+                    File.Delete(tmpHostFile);
                     PressReturn(opt);
                     return -1;
                 }
@@ -215,6 +216,7 @@ namespace AdBlockHostUpdater
             }
             else
             {
+                File.Delete(tmpHostFile);
                 PressReturn(opt);
                 return -1;
             }
