@@ -51,8 +51,8 @@ namespace AdBlockHostUpdater.HostFile
                         Console.CursorTop = sourceRow;
                         Console.WriteLine(String.Format("Source [{0}/{1}]: {2}", ++sIdx, sources.List.Count, source.Name));
 
-                        string HostFile = await GetFile(source.Url);
-                        if (string.IsNullOrEmpty(HostFile))
+                        string hostFile = await GetFile(source.Url);
+                        if (string.IsNullOrEmpty(hostFile))
                         {
                             Console.WriteLine("Failed");
                             ++failed;
@@ -69,8 +69,8 @@ namespace AdBlockHostUpdater.HostFile
                         var lastPerc = -1;
                         var pos = 0;
 
-                        string[] lines = HostFile.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-                        HostFile = String.Empty;
+                        string[] lines = hostFile.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                        hostFile = String.Empty;
 
                         foreach (string line in lines)
                         {
