@@ -109,7 +109,7 @@ namespace AdBlockHostUpdater.HostFile
                             int ind = entry.IndexOf('#');
                             if (ind >= 0)
                             {
-                                entry = entry.Substring(0, ind).TrimEnd(new char[] { });
+                                entry = entry.Substring(0, ind).TrimEnd();
                             }
 
                             string[] hostIp = entry.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -146,7 +146,7 @@ namespace AdBlockHostUpdater.HostFile
                 sw.WriteLine(String.Empty);
                 sw.WriteLine(String.Empty);
 
-                List<string> sorted = hosts.ToList<string>();
+                List<string> sorted = hosts.ToList();
                 hosts.Clear();
 
                 sorted.Sort();
