@@ -252,7 +252,7 @@ namespace AdBlockHostUpdater.HostFile
         {
             const double GigaByte = 1024.0 * 1024.0 * 1024.0;
             const double MegaByte = 1024.0 * 1024.0;
-            const double kiloByte = 1024.0;
+            const double KiloByte = 1024.0;
 
             double gBytes = (double)bytes / GigaByte;
             if (gBytes >= 0.8)
@@ -266,7 +266,7 @@ namespace AdBlockHostUpdater.HostFile
                 return String.Format("{0} MiB", mBytes.ToString("###,###,##0.##", CultureInfo.InvariantCulture));
             }
 
-            double kBytes = (double)bytes / kiloByte;
+            double kBytes = (double)bytes / KiloByte;
 
             return String.Format("{0} KiB", kBytes.ToString("###,###,##0.##", CultureInfo.InvariantCulture));
         }
