@@ -254,19 +254,19 @@ namespace AdBlockHostUpdater.HostFile
             const double MegaByte = 1024.0 * 1024.0;
             const double KiloByte = 1024.0;
 
-            double gBytes = (double)bytes / GigaByte;
+            double gBytes = bytes / GigaByte;
             if (gBytes >= 0.8)
             {
                 return String.Format("{0} GiB", gBytes.ToString("###,###,##0.##", CultureInfo.InvariantCulture));
             }
 
-            double mBytes = (double)bytes / MegaByte;
+            double mBytes = bytes / MegaByte;
             if (mBytes >= 0.8)
             {
                 return String.Format("{0} MiB", mBytes.ToString("###,###,##0.##", CultureInfo.InvariantCulture));
             }
 
-            double kBytes = (double)bytes / KiloByte;
+            double kBytes = bytes / KiloByte;
 
             return String.Format("{0} KiB", kBytes.ToString("###,###,##0.##", CultureInfo.InvariantCulture));
         }
